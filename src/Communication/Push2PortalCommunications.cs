@@ -4,7 +4,6 @@ using Rhino.Collections;
 using Rhino.Commands;
 using Rhino.Geometry;
 using shop.data;
-using shop.rhino;
 using shop.utils;
 using Stream = System.IO.Stream;
 using System;

@@ -1,4 +1,5 @@
 using Newtonsoft.Json;
+using Push2Portal.UI;
 using Rhino.PlugIns;
 using System;
 using System.IO;

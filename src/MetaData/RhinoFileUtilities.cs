@@ -13,13 +13,11 @@ using Rhino;
 using Rhino.Collections;
 using Rhino.Commands;
 using Rhino.DocObjects;
-using Rhino.DocObjects.Custom;
 using Rhino.Display;
 using Rhino.Geometry;
 using Rhino.UI;
 using shop.data;
 using static Rhino.RhinoMath;
-using RhinoWindows.Controls;
 
 namespace Push2Portal.MetaData
 {
@@ -676,7 +674,7 @@ namespace Push2Portal.MetaData
             {
                 // Step 2: Get existing unique objects **only once** before the loop
                 var existingObjects =
-                    LayerObjectIterator.GetObjectsOnLayer(RhinoDoc.ActiveDoc, polygonLayerId, excludeLocked: false);
+                    LayerObjectIterator.GetObjectsOnLayer(RhinoDoc.ActiveDoc, polygonLayerId);
 
                 int copiesAddedToLayer = 0; // Track number of new objects added
                 foreach (var objRef in validObjRefs)

@@ -566,7 +566,7 @@ namespace Push2Portal.UI
             var eapExists = eap != null && eap.EarthLocationIsSet();
             if (eapExists)
             {
-                var res = MessageBox.Show("Are you sure to overwrite current Earth Anchor Point?");
+                var res = MessageBox.Show("Are you sure to overwrite current Earth Anchor Point?", "Warning", MessageBoxButton.YesNo);
                 if (res != System.Windows.MessageBoxResult.OK && res != System.Windows.MessageBoxResult.Yes)
                     return;
             }

@@ -1,0 +1,104 @@
+// Part of a stand-in for Rhino's RhinoCommon, used because Rhino is not available here:
+// conduits draw onto the command line; one top view.
+using System;
+using System.Collections.Generic;
+using Rhino.Geometry;
+using Rhino.UI;
+
+namespace Rhino.Display
+{
+    public abstract class DisplayConduit
+    {
+        static readonly List<DisplayConduit> s_enabled = new List<DisplayConduit>();
+        bool _enabled;
+
+        public bool Enabled
+        {
+            get => _enabled;
+            set
+            {
+                lock (s_enabled)
+                {
+                    _enabled = value;
+                    s_enabled.Remove(this);
+                    if (value)
+                        s_enabled.Add(this);
+                }
+            }
+        }
+
+        protected virtual void DrawForeground(DrawEventArgs e)
+        {
+        }
+
+        internal static void DrawAll(RhinoView view)
+        {
+            DisplayConduit[] conduits;
+            lock (s_enabled)
+                conduits = s_enabled.ToArray();
+            var args = new DrawEventArgs(new DisplayPipeline(), view.ActiveViewport);
+            foreach (var conduit in conduits)
+            {
+                try
+                {
+                    conduit.DrawForeground(args);
+                }
+                catch (Exception ex)
+                {
+                    RhinoApp.Report(ex);
+                }
+            }
+        }
+    }
+
+    public class DrawEventArgs : EventArgs
+    {
+        internal DrawEventArgs(DisplayPipeline display, RhinoViewport viewport)
+        {
+            Display = display;
+            Viewport = viewport;
+        }
+
+        public DisplayPipeline Display { get; }
+        public RhinoViewport Viewport { get; }
+    }
+
+    public class DisplayPipeline
+    {
+        internal DisplayPipeline()
+        {
+        }
+
+        // Writes "Dot (x,y,z): text" to the command line.
+        public void DrawDot(Point3d location, string text)
+        {
+            RhinoApp.WriteLine($"Dot ({RhinoMath.Format(location.X)},{RhinoMath.Format(location.Y)},{RhinoMath.Format(location.Z)}): {text}");
+        }
+    }
+
+    public class RhinoView
+    {
+        internal RhinoView(RhinoDoc doc)
+        {
+            Document = doc;
+        }
+
+        public RhinoDoc Document { get; }
+        public RhinoViewport ActiveViewport { get; } = new RhinoViewport();
+
+        // Stand-in entry for a mouse click at a viewport point: every enabled MouseCallback gets
+        // OnMouseDown. True when a callback set Cancel.
+        public bool MouseDown(System.Drawing.Point viewportPoint) =>
+            MouseCallback.RaiseMouseDown(new MouseCallbackEventArgs(this, viewportPoint));
+    }
+
+    // A plain top view: world (x, y) shows at client (x, -y), one unit per pixel.
+    public class RhinoViewport
+    {
+        internal RhinoViewport()
+        {
+        }
+
+        public Point2d WorldToClient(Point3d worldPoint) => new Point2d(worldPoint.X, -worldPoint.Y);
+    }
+}
