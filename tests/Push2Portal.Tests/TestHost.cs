@@ -53,7 +53,6 @@ namespace Push2Portal.Tests
                 File.WriteAllText(Path.Combine(dir, "manifest.json"),
                     $"{{\"P2pApiToken\":\"{Portal.Data.ApiKey}\",\"LoginURL\":\"{Portal.BaseUrl}login\"," +
                     $"\"SHoPapiUrl\":\"{Portal.BaseUrl}api/\",\"SHoPapiUploadUrl\":\"{Portal.BaseUrl}upload/\"}}");
-                NewDoc();
                 PlugIn.LoadPlugIn(new Push2PortalPlugin());
             }
         }
@@ -70,6 +69,7 @@ namespace Push2Portal.Tests
         /// <summary>A new, empty active document.</summary>
         public static RhinoDoc NewDoc(UnitSystem units = UnitSystem.Meters)
         {
+            Start();
             var doc = RhinoDoc.Create(null);
             doc.ModelUnitSystem = units;
             RhinoDoc.ActiveDoc = doc;
