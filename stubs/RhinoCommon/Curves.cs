@@ -189,6 +189,56 @@ namespace Rhino.Geometry
         }
     }
 
+    public struct Circle
+    {
+        public Circle(Point3d center, double radius)
+        {
+            Center = center;
+            Radius = radius;
+        }
+
+        public Point3d Center { get; set; }
+        public double Radius { get; set; }
+    }
+
+    // A full circle in a plane parallel to world XY: the one curve here that is not a polyline.
+    // Length and the NURBS form use 64 points on it.
+    public class ArcCurve : Curve
+    {
+        Circle _circle;
+
+        public ArcCurve(Circle circle)
+        {
+            _circle = circle;
+        }
+
+        internal override List<Point3d> PolylinePoints() => Enumerable.Range(0, 65)
+            .Select(i => _circle.Center + new Vector3d(Math.Cos(i * Math.PI / 32), Math.Sin(i * Math.PI / 32), 0) * _circle.Radius).ToList();
+
+        public override bool IsClosed => true;
+
+        public override bool TryGetPolyline(out Polyline polyline)
+        {
+            polyline = null;
+            return false;
+        }
+
+        public override NurbsCurve ToNurbsCurve() => new NurbsCurve(PolylinePoints());
+        public override GeometryBase Duplicate() => new ArcCurve(_circle);
+
+        public override BoundingBox GetBoundingBox(bool accurate) => new BoundingBox(new[]
+        {
+            _circle.Center - new Vector3d(_circle.Radius, _circle.Radius, 0),
+            _circle.Center + new Vector3d(_circle.Radius, _circle.Radius, 0)
+        });
+
+        public override bool Transform(Transform xform)
+        {
+            _circle.Center = xform * _circle.Center;
+            return true;
+        }
+    }
+
     // The NURBS form of a polyline: degree 1, one control point per vertex.
     public class NurbsCurve : Curve
     {

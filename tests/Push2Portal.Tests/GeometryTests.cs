@@ -111,12 +111,14 @@ namespace Push2Portal.Tests
             Assert.Equal(expected, ArePolygonsEqual(Shapes[a], Shapes[b], mode, Tol));
 
         [Fact]
-        public void ArePolygonsEqualRefusesOpenOrMissingCurves()
+        public void ArePolygonsEqualRefusesOpenNonPolylineOrMissingCurves()
         {
             var open = Pl(0, 0, 2, 0, 2, 2, 0, 2);
+            var circle = new ArcCurve(new Circle(new Point3d(1, 1, 0), 1));
             foreach (ComparisonMode mode in Enum.GetValues(typeof(ComparisonMode)))
             {
                 Assert.False(ArePolygonsEqual(open, open, mode, Tol));
+                Assert.False(ArePolygonsEqual(circle, circle, mode, Tol));
                 Assert.False(ArePolygonsEqual(Shapes["square"], null, mode, Tol));
             }
         }

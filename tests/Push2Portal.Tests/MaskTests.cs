@@ -38,7 +38,7 @@ namespace Push2Portal.Tests
             var label = Field<Label>(panel, "_GeoMaskLabel");
             var square = Curve(doc, 0, 0, 10, 0, 10, 10, 0, 10, 0, 0);
             var open = Curve(doc, 20, 0, 30, 0, 30, 10);
-            var line = doc.Objects.AddCurve(new LineCurve(new Point3d(0, 20, 0), new Point3d(5, 20, 0)));
+            var circle = doc.Objects.AddCurve(new ArcCurve(new Circle(new Point3d(0, 20, 0), 5)));
             var tri = Curve(doc, 40, 0, 50, 0, 45, 5, 40, 0);
 
             ClearOutput();
@@ -46,7 +46,7 @@ namespace Push2Portal.Tests
             Assert.Contains("up to 10", Output);
             Assert.Equal(-1, doc.Layers.FindByFullPath(MaskLayer, -1));
 
-            Press(panel, "_AddMaskButton", "y\n" + Ids(square, open, line));
+            Press(panel, "_AddMaskButton", "y\n" + Ids(square, open, circle));
             var layer = doc.Layers.FindByFullPath(MaskLayer, -1);
             var copies = OnLayer(doc, layer);
             Assert.Equal(2, copies.Length);
