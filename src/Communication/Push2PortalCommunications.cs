@@ -42,7 +42,7 @@ namespace Push2Portal.Communication {
             if (_PullingEndpoints != null)
                 return;
 
-            _PullingEndpoints = Task.Run(() => {
+            _PullingEndpoints = new Task(() => {
                 var content = GetRequest(Environment_Portal.Environments_Endpoint, token, apiKey);
 
                 var env = JsonConvert.DeserializeObject<Environments>(content);
@@ -58,6 +58,7 @@ namespace Push2Portal.Communication {
                 if (actionOnFinish != null)
                     actionOnFinish(content);
             });
+            _PullingEndpoints.Start();
         }
 
         /// <summary>
@@ -68,7 +69,7 @@ namespace Push2Portal.Communication {
             if (_PullingProjects != null)
                 return;
 
-            _PullingProjects = Task.Run(() => {
+            _PullingProjects = new Task(() => {
                 // A failed request yields an empty string, and the callback still receives it.
                 var content = GetRequest(Environment_Portal.ProjectDetails_Endpoint, token, apiKey);
 
@@ -83,6 +84,7 @@ namespace Push2Portal.Communication {
                 // starts another fetch is ignored.
                 _PullingProjects = null;
             });
+            _PullingProjects.Start();
         }
 
         /// <summary>
@@ -93,7 +95,7 @@ namespace Push2Portal.Communication {
             if (_PullingProjectDetail != null)
                 return;
 
-            _PullingProjectDetail = Task.Run(() => {
+            _PullingProjectDetail = new Task(() => {
                 var content = GetRequest(Environment_Portal.GetProjectInfo_Endpoint(projectId), token, apiKey);
 
                 try {
@@ -105,6 +107,7 @@ namespace Push2Portal.Communication {
 
                 _PullingProjectDetail = null;
             });
+            _PullingProjectDetail.Start();
         }
 
         public static string GetRequest(string endpointUri, string token) {
