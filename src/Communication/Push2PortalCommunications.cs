@@ -42,7 +42,7 @@ namespace Push2Portal.Communication {
             if (_PullingEndpoints != null)
                 return;
 
-            _PullingEndpoints = Task.Run(() => {
+            _PullingEndpoints = new Task(() => {
                 var content = GetRequest(Environment_Portal.Environments_Endpoint, token, apiKey);
 
                 var env = JsonConvert.DeserializeObject<Environments>(content);
@@ -58,6 +58,7 @@ namespace Push2Portal.Communication {
                 if (actionOnFinish != null)
                     actionOnFinish(content);
             });
+            _PullingEndpoints.Start(TaskScheduler.Default);
         }
 
         /// <summary>
