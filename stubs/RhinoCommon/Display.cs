@@ -9,7 +9,7 @@ namespace Rhino.Display
 {
     public abstract class DisplayConduit
     {
-        static readonly List<DisplayConduit> s_enabled = new List<DisplayConduit>();
+        static readonly EnabledSet<DisplayConduit> s_enabled = new EnabledSet<DisplayConduit>();
         bool _enabled;
 
         public bool Enabled
@@ -17,13 +17,8 @@ namespace Rhino.Display
             get => _enabled;
             set
             {
-                lock (s_enabled)
-                {
-                    _enabled = value;
-                    s_enabled.Remove(this);
-                    if (value)
-                        s_enabled.Add(this);
-                }
+                _enabled = value;
+                s_enabled.Set(this, value);
             }
         }
 
@@ -33,15 +28,37 @@ namespace Rhino.Display
 
         internal static void DrawAll(RhinoView view)
         {
-            DisplayConduit[] conduits;
-            lock (s_enabled)
-                conduits = s_enabled.ToArray();
             var args = new DrawEventArgs(new DisplayPipeline(), view.ActiveViewport);
-            foreach (var conduit in conduits)
+            s_enabled.ForEach(conduit => conduit.DrawForeground(args));
+        }
+    }
+
+    // The enabled conduits or mouse callbacks of a class, called in the order they were enabled;
+    // what one of them throws is reported on the command line, as Rhino does.
+    internal sealed class EnabledSet<T> where T : class
+    {
+        readonly List<T> _items = new List<T>();
+
+        public void Set(T item, bool enabled)
+        {
+            lock (_items)
+            {
+                _items.Remove(item);
+                if (enabled)
+                    _items.Add(item);
+            }
+        }
+
+        public void ForEach(Action<T> action)
+        {
+            T[] items;
+            lock (_items)
+                items = _items.ToArray();
+            foreach (var item in items)
             {
                 try
                 {
-                    conduit.DrawForeground(args);
+                    action(item);
                 }
                 catch (Exception ex)
                 {

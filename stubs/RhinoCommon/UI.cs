@@ -102,7 +102,7 @@ namespace Rhino.UI
 
     public abstract class MouseCallback
     {
-        static readonly List<MouseCallback> s_enabled = new List<MouseCallback>();
+        static readonly EnabledSet<MouseCallback> s_enabled = new EnabledSet<MouseCallback>();
         bool _enabled;
 
         public bool Enabled
@@ -110,13 +110,8 @@ namespace Rhino.UI
             get => _enabled;
             set
             {
-                lock (s_enabled)
-                {
-                    _enabled = value;
-                    s_enabled.Remove(this);
-                    if (value)
-                        s_enabled.Add(this);
-                }
+                _enabled = value;
+                s_enabled.Set(this, value);
             }
         }
 
@@ -126,20 +121,7 @@ namespace Rhino.UI
 
         internal static bool RaiseMouseDown(MouseCallbackEventArgs e)
         {
-            MouseCallback[] callbacks;
-            lock (s_enabled)
-                callbacks = s_enabled.ToArray();
-            foreach (var callback in callbacks)
-            {
-                try
-                {
-                    callback.OnMouseDown(e);
-                }
-                catch (Exception ex)
-                {
-                    RhinoApp.Report(ex);
-                }
-            }
+            s_enabled.ForEach(callback => callback.OnMouseDown(e));
             return e.Cancel;
         }
     }
