@@ -92,7 +92,7 @@ namespace Push2Portal.Tests
             var doc = Model();
             doc.EarthAnchorPoint = new EarthAnchorPoint { EarthBasepointLatitude = 40.7, EarthBasepointLongitude = -74 };
             var panel = OpenPanel("ada@example.com", "lovelace1");
-            Choose(panel, "Harbor Tower");
+            Choose(panel, "Mill Street Lofts");
             var before = Count(doc);
             var name = "Tower_" + Guid.NewGuid().ToString("N");
 
@@ -113,7 +113,7 @@ namespace Push2Portal.Tests
             var metadata = model.Metadata.ToString();
 
             WaitFor(() => Items(Field<ComboBox>(panel, "_FileDropdown")).Contains(name), "the new model in the file list");
-            Choose(panel, "Harbor Tower", name);
+            Choose(panel, "Mill Street Lofts", name);
             OnUi(() => Find<CheckBox>(panel, "Upload Geo Information?").Checked = false);
             doc.EarthAnchorPoint = new EarthAnchorPoint { EarthBasepointLatitude = 41, EarthBasepointLongitude = -73 };
             var (again, _) = Upload(panel, name, 2);
@@ -127,7 +127,7 @@ namespace Push2Portal.Tests
         {
             var doc = Model();
             var panel = OpenPanel("ada@example.com", "lovelace1");
-            Choose(panel, "Harbor Tower");
+            Choose(panel, "Mill Street Lofts");
             var before = Count(doc);
             OnUi(() => Find<CheckBox>(panel, "Merge geometries?").Checked = false);
 
@@ -147,11 +147,11 @@ namespace Push2Portal.Tests
             lock (Portal.Data)
             {
                 modelId = Portal.Data.NextModelId();
-                Portal.Data.Models.Add(new Model { ProjectId = 101, ModelId = modelId, Name = name });
-                Portal.Data.Notes.Add(new Note { ProjectId = 101, ModelId = modelId, NoteId = Portal.Data.NextNoteId(), Text = " street VIEW ", Camera = new Camera() });
+                Portal.Data.Models.Add(new Model { ProjectId = 102, ModelId = modelId, Name = name });
+                Portal.Data.Notes.Add(new Note { ProjectId = 102, ModelId = modelId, NoteId = Portal.Data.NextNoteId(), Text = " street VIEW ", Camera = new Camera() });
             }
             var panel = OpenPanel("ada@example.com", "lovelace1");
-            Choose(panel, "Harbor Tower", name);
+            Choose(panel, "Mill Street Lofts", name);
             OnUi(() =>
             {
                 Find<CheckBox>(panel, "Street view").Checked = true;
