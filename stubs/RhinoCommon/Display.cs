@@ -10,16 +10,11 @@ namespace Rhino.Display
     public abstract class DisplayConduit
     {
         static readonly EnabledSet<DisplayConduit> s_enabled = new EnabledSet<DisplayConduit>();
-        bool _enabled;
 
         public bool Enabled
         {
-            get => _enabled;
-            set
-            {
-                _enabled = value;
-                s_enabled.Set(this, value);
-            }
+            get => s_enabled.Contains(this);
+            set => s_enabled.Set(this, value);
         }
 
         protected virtual void DrawForeground(DrawEventArgs e)
@@ -47,6 +42,12 @@ namespace Rhino.Display
                 if (enabled)
                     _items.Add(item);
             }
+        }
+
+        public bool Contains(T item)
+        {
+            lock (_items)
+                return _items.Contains(item);
         }
 
         public void ForEach(Action<T> action)

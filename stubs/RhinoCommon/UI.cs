@@ -103,16 +103,11 @@ namespace Rhino.UI
     public abstract class MouseCallback
     {
         static readonly EnabledSet<MouseCallback> s_enabled = new EnabledSet<MouseCallback>();
-        bool _enabled;
 
         public bool Enabled
         {
-            get => _enabled;
-            set
-            {
-                _enabled = value;
-                s_enabled.Set(this, value);
-            }
+            get => s_enabled.Contains(this);
+            set => s_enabled.Set(this, value);
         }
 
         protected virtual void OnMouseDown(MouseCallbackEventArgs e)
