@@ -3,6 +3,7 @@
 // terminal) and the panels.
 using System;
 using System.Drawing;
+using System.IO;
 using System.Linq;
 using Eto.Forms;
 using Push2Portal.UI;
@@ -21,6 +22,8 @@ namespace RhinoHost
         {
             var app = new Application(Eto.Platforms.Gtk);
             RhinoDoc.ActiveDoc = BuildModel();
+            // Rhino's platform always has the application-data folder, where the panel writes its temporary GLB.
+            Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData));
             PlugIn.LoadPlugIn(new Push2PortalPlugin());
 
             app.Initialized += (s, e) =>

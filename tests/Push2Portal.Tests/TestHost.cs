@@ -53,6 +53,7 @@ namespace Push2Portal.Tests
                 File.WriteAllText(Path.Combine(dir, "manifest.json"),
                     $"{{\"P2pApiToken\":\"{Portal.Data.ApiKey}\",\"LoginURL\":\"{Portal.BaseUrl}login\"," +
                     $"\"SHoPapiUrl\":\"{Portal.BaseUrl}api/\",\"SHoPapiUploadUrl\":\"{Portal.BaseUrl}upload/\"}}");
+                Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData));
                 PlugIn.LoadPlugIn(new Push2PortalPlugin());
             }
         }
