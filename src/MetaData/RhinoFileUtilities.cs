@@ -455,8 +455,6 @@ namespace Push2Portal.MetaData
                 //get the model base point
                 Point3d modelBasepoint = plane.Origin;
 
-                var elevation = eap.EarthBasepointElevation;
-                
                 var unitConversion = GetUnitConversionFactor();
                 // This divides by the factor that the readers multiply by, converting model units
                 // back to meters so the cloud always holds meters.
@@ -465,9 +463,9 @@ namespace Push2Portal.MetaData
                 // Create the updated metadata object to send it to the cloud
                 var model_north = new float[] {(float)modelNorth.X, (float)modelNorth.Z, (float)modelNorth.Y};
                 var model_forward = new float[] {(float)_model_forward.X, (float)_model_forward.Z, (float)_model_forward.Y};
-                // Elevation is subtracted from the base point's model Y after the swap, so it ends
-                // up in the last cloud slot.
-                var model_basepoint = new float[] { (float)modelBasepoint.X, (float)modelBasepoint.Z, (float)(modelBasepoint.Y - elevation) };
+                // The elevation travels in the EAP point's third coordinate, so the base point goes
+                // unchanged, in the same swapped layout as north and forward.
+                var model_basepoint = new float[] { (float)modelBasepoint.X, (float)modelBasepoint.Z, (float)modelBasepoint.Y };
                 // Always 1, which tells readers to use the layout written just above.
                 var z_up = 1; // Assuming a default value for zUp, adjust as necessary
                 var position = new GeoJSON.Net.Geometry.Position(eap.EarthBasepointLatitude, eap.EarthBasepointLongitude, eap.EarthBasepointElevation);

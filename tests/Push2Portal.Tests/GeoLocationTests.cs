@@ -77,7 +77,7 @@ namespace Push2Portal.Tests
         }
 
         [Fact]
-        public void SendPutsAnchorAndMasksToTheModelAndShowsWhatThePortalStored()
+        public void SendPutsAnchorAndMasksToTheModelAndShowsWhatThePortalStoredAndReceiveGetsTheSameBasePoint()
         {
             var doc = NewDoc(UnitSystem.Millimeters);
             var name = "Geo_" + Guid.NewGuid().ToString("N");
@@ -99,7 +99,7 @@ namespace Push2Portal.Tests
                 lock (Portal.Data)
                     Assert.Null(model.Metadata);
 
-                SetAnchor(doc, 40.7412, -73.9897, new Point3d(1000, 2000, 0), new Vector3d(1, 1, 0));
+                SetAnchor(doc, 40.7412, -73.9897, new Point3d(1000, 2000, 0), new Vector3d(1, 1, 0), 12.5);
                 doc.Strings.SetString(RhinoFileUtilities.ModelForwardKeyInDoc, "1|0|0");
                 Press(panel, "_EAPSyncToServerButton", "");
                 WaitFor(() => Field<TextBox>(panel, "_ModelForwardOnServer").Text != "", "the stored metadata on the Server fields");
@@ -111,12 +111,15 @@ namespace Push2Portal.Tests
                 Assert.Equal(4, features[0]["geometry"]["coordinates"][0].Count());
                 Near(new[] { -73.9897, 40.7412 }, features[0]["geometry"]["coordinates"][0][0]);
                 var eap = features[1];
-                Near(new[] { -73.9897, 40.7412, 0 }, eap["geometry"]["coordinates"]);
+                Near(new[] { -73.9897, 40.7412, 12.5 }, eap["geometry"]["coordinates"]);
                 Near(new[] { 1.0, 0, 2 }, eap["properties"]["modelBasePoint"]);
                 Near(new[] { 0.7071, 0, 0.7071 }, eap["properties"]["modelNorth"]);
                 Near(new[] { 1.0, 0, 0 }, eap["properties"]["modelForward"]);
                 Assert.Equal(1, (int)eap["properties"]["zUp"]);
                 Assert.Equal(new[] { "1, 2, 0", "0.7071, 0.7071, 0", "1, 0, 0" }, Server(panel));
+
+                Press(panel, "_EAPSyncFromServerButton", "y\n");
+                Assert.Equal(new Point3d(1000, 2000, 0), doc.EarthAnchorPoint.ModelBasePoint);
             }
             finally
             {

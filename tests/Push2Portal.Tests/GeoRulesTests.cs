@@ -19,7 +19,7 @@ namespace Push2Portal.Tests
         public GeoRulesTests() => Start();
 
         [Fact]
-        public void LocalGeoInfoGivesMetersWithAxesSwappedLessElevationZUp1AndMasksAsEarthRings()
+        public void LocalGeoInfoGivesMetersWithAxesSwappedZUp1AndMasksAsEarthRings()
         {
             var doc = NewDoc(UnitSystem.Millimeters);
             var bp = new Point3d(1000, 8000, 3000);
@@ -37,7 +37,7 @@ namespace Push2Portal.Tests
             var eap = geo["features"][1];
             Assert.Equal("EAP", (string)eap["properties"]["name"]);
             Near(new[] { -74, 40.0, 2 }, eap["geometry"]["coordinates"]);
-            Near(new[] { 1.0, 3, 6 }, eap["properties"]["modelBasePoint"]);
+            Near(new[] { 1.0, 3, 8 }, eap["properties"]["modelBasePoint"]);
             Near(new[] { 0.6, 0, 0.8 }, eap["properties"]["modelNorth"]);
             Near(new[] { 1.0, 3, 2 }, eap["properties"]["modelForward"]);
             Assert.Equal(1, (int)eap["properties"]["zUp"]);
