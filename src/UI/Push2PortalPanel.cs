@@ -1627,6 +1627,9 @@ namespace Push2Portal.UI
 
                 _ProjectDropdown.DataStore = projectListFromDatabase;
                 _ProjectDropdown.SelectedKey = selKey;
+                // Where restoring the key raises no selection event, the handler runs here instead.
+                if (_CurrentlySelectedProject == null && _ProjectDropdown.SelectedIndex >= 0)
+                    projectDropdown_SelectionChanged(_ProjectDropdown, EventArgs.Empty);
             });
         }
 

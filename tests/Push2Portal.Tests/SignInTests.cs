@@ -79,6 +79,7 @@ namespace Push2Portal.Tests
                 Click(Field<Button>(panel, "_FileRefreshButton"));
                 WaitFor(() => Items(projects).Contains(added.Name), "the reloaded project list");
                 Assert.Equal("Mill Street Lofts", OnUi(() => projects.SelectedKey));
+                Assert.Equal("40.7412, -73.9897", OnUi(() => Field<TextBox>(panel, "_CoordinatesOnServer").Text));
             }
             finally
             {
