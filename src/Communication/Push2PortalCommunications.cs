@@ -431,6 +431,9 @@ namespace Push2Portal.Communication {
                             // The created record supplies the projectId and modelId used for the
                             // upload URL. Without it, the upload cannot be addressed.
                             projFile = JsonConvert.DeserializeObject<ProjectFile>(postJSON);
+                            // fileMeta carries the created model's id (none for an empty record), as
+                            // it carries a matched one.
+                            fileMeta.modelId = projFile?.modelId ?? 0;
                             RhinoApp.WriteLine("Successfully updated model metadata thru Northwind API");
                             RhinoApp.SetCommandPrompt("Successfully updated model metadata thru Northwind API");
 

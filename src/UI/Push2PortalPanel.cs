@@ -668,19 +668,20 @@ namespace Push2Portal.UI
                     pf.modelId = _CurrentlySelectedProjectFile.modelId;
                 }
 
-                //upload the model and get updated API response
+                //upload the model and get updated API response; once the model the GLB goes to is
+                //created or updated, pf carries its id and the saved views are sent to it
                 Push2PortalCommunication.UploadFileRhinoWrapperAsync(
                     _TempFilePath, pf, Push2PortalPlugin.AuthToken,
                     new System.Action<string>(refreshProjectToFilesListHelper),
-                    new System.Action<string>(updateMetadataInViewHelper),
+                    new System.Action<string>(response =>
+                    {
+                        updateMetadataInViewHelper(response);
+                        if (notesData != null && notesData.Length > 0)
+                        {
+                            Push2PortalCommunication.UpdateModelSavedViewsAsync(pf.projectId, pf.modelId, notesData, Push2PortalPlugin.AuthToken, null);
+                        }
+                    }),
                     new System.Action<string>(msg => refreshProjectToFilesListAsync()));
-
-                // Saved views are sent with pf.modelId as it was before the upload, so for a new
-                // model the id the server gives back is not used here.
-                if (notesData != null && notesData.Length > 0)
-                {
-                    Push2PortalCommunication.UpdateModelSavedViewsAsync(_CurrentlySelectedProject.projectId, pf.modelId, notesData, Push2PortalPlugin.AuthToken, null);
-                }
             }
             catch (Exception ex)
             {

@@ -139,7 +139,7 @@ namespace Push2Portal.Tests
         }
 
         [Fact]
-        public void UploadSyncsTheCheckedViewsWithTheModelsNotes()
+        public void UploadSyncsTheCheckedViewsWithTheNotesOfTheModelItUploadsTo()
         {
             Model("Street view", "Aerial", "Unchecked");
             var name = "Views_" + Guid.NewGuid().ToString("N");
@@ -168,6 +168,18 @@ namespace Push2Portal.Tests
             }, "the synced views");
             Assert.Equal(new[] { "Aerial", "Street view" }, notes.Select(n => n.Text).OrderBy(t => t));
             Assert.Equal(new[] { 0d, -40, 2 }, notes.Single(n => n.Text == "Street view").Camera.Position);
+
+            var (created, _) = Upload(panel, "New" + name);
+            Note[] added = null;
+            WaitFor(() =>
+            {
+                lock (Portal.Data)
+                    added = Portal.Data.Notes.Where(n => n.ModelId == created.ModelId).ToArray();
+                return added.Length == 2;
+            }, "the views on the new model");
+            Assert.Equal(new[] { "Aerial", "Street view" }, added.Select(n => n.Text).OrderBy(t => t));
+            lock (Portal.Data)
+                Assert.Equal(notes, Portal.Data.Notes.Where(n => n.ModelId == modelId));
         }
 
         /// <summary>Clicks Export and answers the save dialog with the given button, as a user would.</summary>
