@@ -158,26 +158,25 @@ namespace Push2Portal.Tests
                 Find<CheckBox>(panel, "Aerial").Checked = true;
             });
 
-            Upload(panel, name);
-            Note[] notes = null;
-            WaitFor(() =>
+            Note[] SyncedViews(int id)
             {
-                lock (Portal.Data)
-                    notes = Portal.Data.Notes.Where(n => n.ModelId == modelId).ToArray();
-                return notes.Length == 2 && notes.All(n => n.Camera.Position != null);
-            }, "the synced views");
+                Note[] found = null;
+                WaitFor(() =>
+                {
+                    lock (Portal.Data)
+                        found = Portal.Data.Notes.Where(n => n.ModelId == id).ToArray();
+                    return found.Length == 2 && found.All(n => n.Camera.Position != null);
+                }, "the synced views of model " + id);
+                return found;
+            }
+
+            Upload(panel, name);
+            var notes = SyncedViews(modelId);
             Assert.Equal(new[] { "Aerial", "Street view" }, notes.Select(n => n.Text).OrderBy(t => t));
             Assert.Equal(new[] { 0d, -40, 2 }, notes.Single(n => n.Text == "Street view").Camera.Position);
 
             var (created, _) = Upload(panel, "New" + name);
-            Note[] added = null;
-            WaitFor(() =>
-            {
-                lock (Portal.Data)
-                    added = Portal.Data.Notes.Where(n => n.ModelId == created.ModelId).ToArray();
-                return added.Length == 2;
-            }, "the views on the new model");
-            Assert.Equal(new[] { "Aerial", "Street view" }, added.Select(n => n.Text).OrderBy(t => t));
+            Assert.Equal(new[] { "Aerial", "Street view" }, SyncedViews(created.ModelId).Select(n => n.Text).OrderBy(t => t));
             lock (Portal.Data)
                 Assert.Equal(notes, Portal.Data.Notes.Where(n => n.ModelId == modelId));
         }
