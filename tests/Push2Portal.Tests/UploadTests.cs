@@ -67,10 +67,16 @@ namespace Push2Portal.Tests
 
         static int Count(RhinoDoc doc) => doc.Objects.Count * 1000 + doc.Layers.Count(l => !l.IsDeleted);
 
-        /// <summary>Types the name, clicks Upload and waits for the server to hold `uploads` files of that model.</summary>
+        static int Pushes() => Output.Split(new[] { "P2P - Successfully Pushed to Portal!" }, StringSplitOptions.None).Length;
+
+        /// <summary>
+        /// Types the name, clicks Upload and waits for the server to hold `uploads` files of that
+        /// model and for the panel's upload to end (it keeps the GLB open until it has the answer).
+        /// </summary>
         static (Model model, ModelRoot glb) Upload(Push2PortalPanel panel, string name, int uploads = 1)
         {
             OnUi(() => Field<ComboBox>(panel, "_FileDropdown").Text = name);
+            var pushes = Pushes();
             Click(Field<Button>(panel, "_UploadButton"));
             Model model = null;
             Upload[] files = null;
@@ -81,7 +87,7 @@ namespace Push2Portal.Tests
                     model = Portal.Data.Models.SingleOrDefault(m => m.Name == name);
                     files = Portal.Data.Uploads.Where(u => u.ModelId == model?.ModelId).ToArray();
                 }
-                return files.Length == uploads;
+                return files.Length == uploads && Pushes() > pushes;
             }, "the upload of " + name);
             return (model, ModelRoot.ParseGLB(new ArraySegment<byte>(files.OrderBy(u => u.UploadedAt).Last().Bytes)));
         }
