@@ -26,6 +26,8 @@ namespace Push2Portal.Tests
     {
         static readonly object Gate = new object();
         static readonly StringWriter Captured = new StringWriter();
+        /// <summary>The console's writer; its writes lock it, so reads and clears of Captured lock it too.</summary>
+        static readonly TextWriter CommandLine = TextWriter.Synchronized(Captured);
         public static PortalServer.Server Portal { get; private set; }
 
         public static void Start()
@@ -34,7 +36,7 @@ namespace Push2Portal.Tests
             {
                 if (Portal != null)
                     return;
-                Console.SetOut(TextWriter.Synchronized(Captured));
+                Console.SetOut(CommandLine);
                 var ready = new ManualResetEventSlim();
                 var ui = new Thread(() =>
                 {
@@ -77,11 +79,18 @@ namespace Push2Portal.Tests
             return doc;
         }
 
-        public static string Output => Captured.ToString();
+        public static string Output
+        {
+            get
+            {
+                lock (CommandLine)
+                    return Captured.ToString();
+            }
+        }
 
         public static void ClearOutput()
         {
-            lock (Captured)
+            lock (CommandLine)
                 Captured.GetStringBuilder().Clear();
         }
 
