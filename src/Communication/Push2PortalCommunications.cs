@@ -43,17 +43,20 @@ namespace Push2Portal.Communication {
                 return;
 
             _PullingEndpoints = new Task(() => {
-                var content = GetRequest(Environment_Portal.Environments_Endpoint, token, apiKey);
+                string content;
+                try {
+                    content = GetRequest(Environment_Portal.Environments_Endpoint, token, apiKey);
 
-                var env = JsonConvert.DeserializeObject<Environments>(content);
+                    var env = JsonConvert.DeserializeObject<Environments>(content);
 
-                // Always takes the staging entry's URL as the API base. Later endpoint getters are
-                // presumed to build on ApiEndpoint.
-                Environment_Portal.ApiEndpoint = env.staging.url;
-
-                // If the request or the parse throws, this reset is skipped. The flag then stays
-                // set and every later call returns early.
-                _PullingEndpoints = null;
+                    // Always takes the staging entry's URL as the API base. Later endpoint getters are
+                    // presumed to build on ApiEndpoint.
+                    Environment_Portal.ApiEndpoint = env.staging.url;
+                }
+                finally {
+                    // Reset also when the request or the parse throws, so a later call fetches again.
+                    _PullingEndpoints = null;
+                }
 
                 if (actionOnFinish != null)
                     actionOnFinish(content);
@@ -70,10 +73,12 @@ namespace Push2Portal.Communication {
                 return;
 
             _PullingProjects = new Task(() => {
-                // A failed request yields an empty string, and the callback still receives it.
-                var content = GetRequest(Environment_Portal.ProjectDetails_Endpoint, token, apiKey);
-
                 try {
+                    // A failed request yields an empty string, and the callback still receives it.
+                    // A request that throws, such as one made before the API address is known, is
+                    // reported below and still clears the flag.
+                    var content = GetRequest(Environment_Portal.ProjectDetails_Endpoint, token, apiKey);
+
                     actionOnFinish(content);
                 }
                 catch(Exception ex) {
@@ -290,10 +295,10 @@ namespace Push2Portal.Communication {
                             }
                         }
 
-                        // On OK, slot 2 gets the raw response body. Further down, it gets the
-                        // success text once more after the using block ends.
-                        if (actions != null && actions.Length > 2) {
-                            actions[2].Invoke(result);
+                        // On OK, the raw response body goes to the command line. Slot 2 gets the
+                        // success text once, after the using block ends.
+                        if (actions != null && actions.Length > 0) {
+                            actions[0].Invoke(result);
                         }
                     }
 
@@ -301,9 +306,12 @@ namespace Push2Portal.Communication {
                         if (actions != null && actions.Length > 3) {
                             actions[3].Invoke($"HTTP call failed, status code: {response.StatusCode}");
                         }
+                        return result;
                     }
                 }
-                catch (WebException ex) {
+                catch (Exception e) when (((e as AggregateException)?.GetBaseException() ?? e) is WebException ex) {
+                    // Result wraps the request's WebException in an AggregateException, so the
+                    // filter looks through it.
                     // Disposing the error response frees its connection. Its body and status are
                     // added to result and also sent to slot 3.
                     using (HttpWebResponse resp = ex.Response as HttpWebResponse) {
@@ -331,7 +339,7 @@ namespace Push2Portal.Communication {
                         }
                     }
                     // Failure paths return before the success message, so slot 2 only fires after
-                    // a completed upload. It can still fire on a non-OK status.
+                    // a completed upload with an OK status.
                     return result;
                 }
                 catch (Exception ex) {
@@ -381,7 +389,7 @@ namespace Push2Portal.Communication {
                     ProjectFile projFile = null;
                     bool doesPortalCorrespondToLocalFile = false;
                     // A failed GET yields empty text. Deserializing it then gives null, which
-                    // throws in the try and counts as "not found", so a new record is created.
+                    // throws in the try, and the upload stops there rather than create a second record.
                     string getResponseContent = GetRequest(Environment_Portal.GetProjectInfo_Endpoint(fileMeta.projectId), authToken, MetaData.Credentials.P2PApiToken);
                     try {
                         RhinoApp.WriteLine("Successfully refreshed model list thru Northwind API");
@@ -406,6 +414,7 @@ namespace Push2Portal.Communication {
                     catch (Exception) {
                         RhinoApp.WriteLine("Failed to refresh model list thru Northwind API");
                         RhinoApp.SetCommandPrompt("Failed to refresh model list thru Northwind API");
+                        return;
                     }
 
                     if (!doesPortalCorrespondToLocalFile) {
@@ -572,8 +581,8 @@ namespace Push2Portal.Communication {
         }
 
         /// <summary>
-        /// Syncs local saved views with the portal model's notes. It matches by text, updates or
-        /// adds, then deletes the matched portal copies.
+        /// Syncs local saved views with the portal model's notes. It matches by text, then updates
+        /// the matched portal notes or adds new ones.
         /// </summary>
         public static void UpdateModelSavedViewsAsync(int projectId, int modelId, NoteData[] views, string authToken, Action<string> onFinish = null) {
             try {
@@ -599,6 +608,10 @@ namespace Push2Portal.Communication {
                 Task.Run(() => {
                     //Get Existing Views for this Project Model
                     NoteData[] existingNotes = getModelSavedViewsHelper(projectId, modelId, authToken);
+                    if (existingNotes == null) {
+                        RhinoApp.WriteLine("Error occurred while updating saved views");
+                        return;
+                    }
 
                     //Categorize the Views List
                     List<NoteData> viewsToUpdate = new List<NoteData>();
@@ -616,10 +629,9 @@ namespace Push2Portal.Communication {
                             // The local copy is sent as the update, so its noteId decides which
                             // portal note the PUT targets.
                             viewsToUpdate.Add(viewData);
-                            // Every matched portal view is also queued for deletion by its noteId.
-                            // If the local copy has the same noteId, the delete runs after the
-                            // update and removes it.
-                            viewsToDelete.Add(matchingViewDataOnPortal);
+                            // The local copy takes the matched portal view's noteId, so the PUT
+                            // updates that note in place; it is not deleted afterwards.
+                            viewData.noteId = matchingViewDataOnPortal.noteId;
                         }
                         else {
                             viewsToAdd.Add(viewData);
@@ -661,8 +673,8 @@ namespace Push2Portal.Communication {
         }
 
         static NoteData doesViewExist(NoteData[] existingViews, NoteData viewToCheck) {
-            // Throws if the portal returned no views, because existingViews is then null. Both
-            // notes must also be non-null.
+            // The caller stops before this when the portal returned no views. Both notes must be
+            // non-null.
             foreach (NoteData existingView in existingViews) {
                 if (String.Compare(existingView.note.Trim(), viewToCheck.note.Trim(), StringComparison.OrdinalIgnoreCase) == 0) {
                     return existingView;
@@ -673,8 +685,8 @@ namespace Push2Portal.Communication {
 
         public static NoteData[] getModelSavedViewsHelper(int projectId, int modelId, string authToken) {
             string getJSON = Notes.GetViews(projectId, modelId, authToken, MetaData.Credentials.P2PApiToken);
-            // An empty or failed GET response deserializes to null here. That makes the matching
-            // loop throw inside the task.
+            // An empty or failed GET response deserializes to null here, which the caller reports
+            // as an error.
             return JsonConvert.DeserializeObject<NoteData[]>(getJSON);
         }
 

@@ -95,10 +95,26 @@ namespace Push2Portal.Tests
 
             Assert.True(Portal.TrySignIn("ada@example.com", "lovelace1", out var token, out var reason), reason);
             Environment_Portal.ApiEndpoint = null;
-            string answer = null;
-            Push2PortalCommunication.GetAPIEndpoints(token, Portal.Data.ApiKey, content => answer = content);
-            WaitFor(() => answer != null, "the environments answer");
+            ClearOutput();
+            var projects = new ConcurrentQueue<string>();
+            Push2PortalCommunication.GetAllProjects(token, Portal.Data.ApiKey, projects.Enqueue);
+            WaitFor(() => Output.Contains("Error when getting project list"), "the project list asked for before the API address is known to fail");
+            var answers = new ConcurrentQueue<string>();
+            Push2PortalCommunication.GetAPIEndpoints(token, "wrong key", answers.Enqueue);
+            // The refused fetch ends without its callback; a later one must still be made.
+            WaitFor(() =>
+            {
+                Push2PortalCommunication.GetAPIEndpoints(token, Portal.Data.ApiKey, answers.Enqueue);
+                return answers.Count > 0;
+            }, "the environments answer after a refused fetch");
+            Assert.All(answers, content => Assert.Contains("staging", content));
             Assert.Equal(Portal.BaseUrl + "api/", Environment_Portal.ApiEndpoint);
+            WaitFor(() =>
+            {
+                Push2PortalCommunication.GetAllProjects(token, Portal.Data.ApiKey, projects.Enqueue);
+                return projects.Count > 0;
+            }, "the project list after a failed fetch");
+            Assert.All(projects, content => Assert.Contains("Harbor Tower", content));
         }
 
         [Fact]

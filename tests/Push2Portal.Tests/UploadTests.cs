@@ -149,12 +149,13 @@ namespace Push2Portal.Tests
         {
             Model("Street view", "Aerial", "Unchecked");
             var name = "Views_" + Guid.NewGuid().ToString("N");
-            int modelId;
+            int modelId, noteId;
             lock (Portal.Data)
             {
                 modelId = Portal.Data.NextModelId();
+                noteId = Portal.Data.NextNoteId();
                 Portal.Data.Models.Add(new Model { ProjectId = 102, ModelId = modelId, Name = name });
-                Portal.Data.Notes.Add(new Note { ProjectId = 102, ModelId = modelId, NoteId = Portal.Data.NextNoteId(), Text = " street VIEW ", Camera = new Camera() });
+                Portal.Data.Notes.Add(new Note { ProjectId = 102, ModelId = modelId, NoteId = noteId, Text = " street VIEW ", Camera = new Camera() });
             }
             var panel = OpenPanel("ada@example.com", "lovelace1");
             Choose(panel, "Mill Street Lofts", name);
@@ -180,6 +181,7 @@ namespace Push2Portal.Tests
             var notes = SyncedViews(modelId);
             Assert.Equal(new[] { "Aerial", "Street view" }, notes.Select(n => n.Text).OrderBy(t => t));
             Assert.Equal(new[] { 0d, -40, 2 }, notes.Single(n => n.Text == "Street view").Camera.Position);
+            Assert.Equal(noteId, notes.Single(n => n.Text == "Street view").NoteId);
 
             var (created, _) = Upload(panel, "New" + name);
             Assert.Equal(new[] { "Aerial", "Street view" }, SyncedViews(created.ModelId).Select(n => n.Text).OrderBy(t => t));
@@ -237,9 +239,10 @@ namespace Push2Portal.Tests
             var actions = slots.Select(s => (Action<string>)(m => { lock (s) s.Add(m); })).ToArray();
 
             Push2PortalCommunication.UploadFile(url, file, actions);
-            Assert.Equal(new[] { "P2P - Uploading GLB model to the cloud..." }, slots[0]);
+            Assert.Equal("P2P - Uploading GLB model to the cloud...", slots[0][0]);
+            Assert.Contains("100000", slots[0][1]);
             Assert.Equal(new[] { "P2P - 65.54% read into memory...", "P2P - 100% read into memory...", "P2P - 100% read into memory", "P2P - uploading to the cloud..." }, slots[1]);
-            Assert.Equal("P2P - Successfully Pushed to Portal!", slots[2].Last());
+            Assert.Equal("P2P - Successfully Pushed to Portal!", Assert.Single(slots[2]));
             Assert.Empty(slots[3]);
             lock (Portal.Data)
                 Assert.Equal(100000, Portal.Data.Uploads.Single(u => url.Contains(u.Key)).Bytes.Length);
@@ -248,7 +251,7 @@ namespace Push2Portal.Tests
             Push2PortalCommunication.UploadFile(url.Replace("signature=", "signature=x"), file, actions);
             File.Delete(file);
             Assert.Empty(slots[2]);
-            Assert.Contains("(403) Forbidden", Assert.Single(slots[3]));
+            Assert.Equal(new[] { "P2P - Error:{\"error\":\"The signature does not match\"}", "P2P - Unexpected status code returned: Forbidden" }, slots[3]);
         }
     }
 }
