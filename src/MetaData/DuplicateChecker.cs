@@ -123,8 +123,9 @@ namespace Push2Portal.MetaData
                     return pa.Location.DistanceTo(pb.Location) <= tolerance;
             }
 
-            // fallback if types don't match or no specialized check is hit
-            return true;
+            // fallback if types don't match or no specialized check is hit: the box alone does
+            // not make two objects duplicates
+            return false;
         }
 
         /// <summary>

@@ -500,9 +500,9 @@ namespace Push2Portal.MetaData
         {
             // Save the model forward vector to the Rhino document
             modelForward.Unitize();
-            // Stored as "x|y|z" with the current culture's number format; TryParseIntoVector3d
-            // parses with the same culture.
-            RhinoDoc.ActiveDoc.Strings.SetString(ModelForwardKeyInDoc, $"{modelForward.X}|{modelForward.Y}|{modelForward.Z}");
+            // Stored as "x|y|z" in the invariant number format, which TryParseIntoVector3d reads on
+            // a machine of any culture.
+            RhinoDoc.ActiveDoc.Strings.SetString(ModelForwardKeyInDoc, FormattableString.Invariant($"{modelForward.X}|{modelForward.Y}|{modelForward.Z}"));
         }
 
         public static bool TryGetModelForward(out Vector3d modelForward)
@@ -528,9 +528,9 @@ namespace Push2Portal.MetaData
             if (parts.Length != 3)
                 return false;
 
-            if (!double.TryParse(parts[0], out double x) ||
-                !double.TryParse(parts[1], out double y) ||
-                !double.TryParse(parts[2], out double z))
+            if (!double.TryParse(parts[0], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double x) ||
+                !double.TryParse(parts[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double y) ||
+                !double.TryParse(parts[2], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double z))
             {
                 return false;
             }

@@ -80,6 +80,7 @@ namespace Push2Portal.Tests
             Assert.True(Dup(Pt(0), Pt(0.005)));
             Assert.False(Dup(Pt(0), Pt(0.02)));
             Assert.False(Dup(Pt(0), Me(5, 5)));
+            Assert.False(Dup(new TextDot("A", Point3d.Origin), new TextDot("B", Point3d.Origin)));
             Assert.False(DuplicateChecker.IsDuplicate(Add(RhinoDoc.Create(null), Pt(0)), new RhinoObject[0], Tol));
         }
 
