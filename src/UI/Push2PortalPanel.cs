@@ -487,9 +487,10 @@ namespace Push2Portal.UI
 
         private void uploadModelMetadataToServer()
         {
-            // If there is no local geo info nothing is sent and no message is shown.
+            // If there is no local geo info, or no model file is chosen to send it to, nothing is
+            // sent and no message is shown.
             var localFeature = RhinoFileUtilities.GetLocalProjectFileGeoInfo(_MaskingPolylines);
-            if (localFeature == null)
+            if (localFeature == null || _CurrentlySelectedProjectFile == null)
                 return;
             ModelMetadata md = new ModelMetadata
             {
@@ -927,8 +928,8 @@ namespace Push2Portal.UI
                     return;
                 }
 
-                // The notes request and parsing run off the UI thread, and the task is discarded,
-                // so exceptions thrown inside it are not caught by the surrounding try block.
+                // The notes request and parsing run off the UI thread, so exceptions thrown inside
+                // the task are not caught by the surrounding try block; its continuation reports them.
                 var _ = Task.Run(() =>
                 {
                     var notesJsonResponse = Notes.GetNotes(_CurrentlySelectedProject.projectId, modelId, Push2PortalPlugin.AuthToken, Credentials.P2PApiToken);
@@ -952,11 +953,12 @@ namespace Push2Portal.UI
                                         UnityToRhinoCoordinates.Rotation.Z,
                                         UnityToRhinoCoordinates.Rotation.Y,
                                         UnityToRhinoCoordinates.Rotation.X));
-                        createNoteCallout(p, noteData.note);
+                        // Callouts are added on the UI thread, where Hide and Show clear the list.
+                        Application.Instance.Invoke(() => createNoteCallout(p, noteData.note));
                     }
 
                     RhinoDoc.ActiveDoc.Views.Redraw();
-                });
+                }).ContinueWith(t => RhinoApp.WriteLine("Error during pulling notes: " + t.Exception.GetBaseException().Message), TaskContinuationOptions.OnlyOnFaulted);
                 
             }
             catch (Exception ex)

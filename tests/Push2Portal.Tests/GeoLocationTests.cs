@@ -101,6 +101,9 @@ namespace Push2Portal.Tests
 
                 SetAnchor(doc, 40.7412, -73.9897, new Point3d(1000, 2000, 0), new Vector3d(1, 1, 0), 12.5);
                 doc.Strings.SetString(RhinoFileUtilities.ModelForwardKeyInDoc, "1|0|0");
+                OnUi(() => Field<ComboBox>(panel, "_FileDropdown").Text = "New" + name);
+                Press(panel, "_EAPSyncToServerButton", "");
+                Choose(panel, "Mill Street Lofts", name);
                 Press(panel, "_EAPSyncToServerButton", "");
                 WaitFor(() => Field<TextBox>(panel, "_ModelForwardOnServer").Text != "", "the stored metadata on the Server fields");
 
