@@ -90,10 +90,11 @@ namespace Push2Portal.Optimization {
           mat.Transparency = 0.0;
           var newMat = RenderMaterial.CreateBasicMaterial(mat, doc);
           matName = mat.Name;
-          if (doc.Materials.Find(matName, true) == -1) {
+          defaultMatIndex = doc.Materials.Find(matName, true);
+          if (defaultMatIndex == -1) {
             doc.RenderMaterials.Add(newMat);
-            // Stays -1 when the default material was already in the document, and in that case the
-            // default-material layer gets -1 as its render material index.
+            // The default material already in the document keeps its index; a new one gets the
+            // index it is added at.
             defaultMatIndex = doc.Materials.Add(mat);
           }
         } else if (mat != null && mat.MaterialIndex >= 0 && string.IsNullOrEmpty(mat.Name)) {
@@ -198,7 +199,8 @@ namespace Push2Portal.Optimization {
           mat.Transparency = 0.0;
           var newMat = RenderMaterial.CreateBasicMaterial(mat, doc);
           matName = mat.Name;
-          if (doc.Materials.Find(matName, true) == -1) {
+          defaultMatIndex = doc.Materials.Find(matName, true);
+          if (defaultMatIndex == -1) {
             doc.RenderMaterials.Add(newMat);
             defaultMatIndex = doc.Materials.Add(mat);
           }
@@ -288,10 +290,10 @@ namespace Push2Portal.Optimization {
           matName = mat.Name;
           if (doc.Materials.Find(matName, true) == -1) {
             doc.RenderMaterials.Add(newMat);
-            // Unlike the joining methods, the new default-material index is not kept here; the
-            // mesh is given mat.MaterialIndex.
             doc.Materials.Add(mat);
           }
+          // The mesh is given the document's default material, whether added now or already there.
+          mat = doc.Materials[doc.Materials.Find(matName, true)];
         } else if (mat != null && mat.MaterialIndex >= 0 && string.IsNullOrEmpty(mat.Name)) {
           mat.Name = "unnamedMat_" + mat.MaterialIndex.ToString();
           matName = mat.Name;
@@ -485,9 +487,9 @@ namespace Push2Portal.Optimization {
       name = name.Replace('\\', '/');
       name = name.Replace("\"", "'");
 
-      // Encoding.GetEncoding with this name works without a registered code-page provider because
-      // .NET includes Latin-1 as a built-in encoding.
-      byte[] bytes = System.Text.Encoding.GetEncoding("iso-8859-1").GetBytes(name);
+      // The bytes are read back with the encoding that wrote them, so every character stays; only
+      // a lone surrogate, which UTF-8 can't hold, becomes a replacement character.
+      byte[] bytes = System.Text.Encoding.UTF8.GetBytes(name);
       name = System.Text.Encoding.UTF8.GetString(bytes);
       return name;
     }

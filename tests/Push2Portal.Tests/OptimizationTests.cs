@@ -15,7 +15,7 @@ namespace Push2Portal.Tests
     {
         [Theory]
         [InlineData(0, "|A|Concrete|8", "|B|Concrete|4", "r1|Room|Concrete|4", "r2|Room|Concrete|4", "|A|unnamedMat_1|4", "|A|DefaultMaterial|4")]
-        [InlineData(1, "a1|A|Concrete|4", "a2|A|Concrete|4", "b1|B|Concrete|4", "u|A|unnamedMat_1|4", "none|A||4", "r1|Room|Concrete|4", "r2|Room|Concrete|4")]
+        [InlineData(1, "a1|A|Concrete|4", "a2|A|Concrete|4", "b1|B|Concrete|4", "u|A|unnamedMat_1|4", "none|A|DefaultMaterial|4", "r1|Room|Concrete|4", "r2|Room|Concrete|4")]
         [InlineData(2, "|p2pExportLayer_0|Concrete|20", "|p2pExportLayer_1|unnamedMat_1|4", "|p2pExportLayer_2|DefaultMaterial|4")]
         public void EachModeMeshesTheVisibleObjectsAndCollectsTheBlocks(int mode, params string[] expected)
         {
@@ -50,11 +50,11 @@ namespace Push2Portal.Tests
 
         [Theory]
         [InlineData("Walls\\Glass \"A\"", "Walls/Glass 'A'")]
-        [InlineData("CafÃ© Ã¼ber", "Café über")]
+        [InlineData("Café über Ж", "Café über Ж")]
         [InlineData("Plain_name-1", "Plain_name-1")]
         [InlineData(" ", " ")]
         [InlineData(null, null)]
-        public void CleanupNameMendsSlashesQuotesAndMisreadUtf8(string name, string expected)
+        public void CleanupNameMendsSlashesAndQuotesAndKeepsOtherCharacters(string name, string expected)
         {
             Assert.Equal(expected, Push2PortalOptimization.CleanupName(name));
         }
