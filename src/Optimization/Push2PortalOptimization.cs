@@ -288,12 +288,13 @@ namespace Push2Portal.Optimization {
           mat.Transparency = 0.0;
           var newMat = RenderMaterial.CreateBasicMaterial(mat, doc);
           matName = mat.Name;
-          if (doc.Materials.Find(matName, true) == -1) {
+          var defaultMatIndex = doc.Materials.Find(matName, true);
+          if (defaultMatIndex == -1) {
             doc.RenderMaterials.Add(newMat);
-            doc.Materials.Add(mat);
+            defaultMatIndex = doc.Materials.Add(mat);
           }
           // The mesh is given the document's default material, whether added now or already there.
-          mat = doc.Materials[doc.Materials.Find(matName, true)];
+          mat = doc.Materials[defaultMatIndex];
         } else if (mat != null && mat.MaterialIndex >= 0 && string.IsNullOrEmpty(mat.Name)) {
           mat.Name = "unnamedMat_" + mat.MaterialIndex.ToString();
           matName = mat.Name;
