@@ -52,7 +52,7 @@ namespace Push2Portal.UI
 
         private ComboBox _ProjectDropdown;
         private ComboBox _FileDropdown;
-        private Label _UserNameTextBox;
+        private Label _UserNameLabel;
         private Label _ModelUnitSystemLabel;
         private Label _GeoMaskLabel;
         private Button _FileRefreshButton;
@@ -136,7 +136,7 @@ namespace Push2Portal.UI
                 Text = Rhino.RhinoDoc.ActiveDoc.ModelUnitSystem.ToString(),
                 Width = 50
             };
-            _UserNameTextBox = new Label();
+            _UserNameLabel = new Label();
             _ProjectDropdown = new ComboBox { AutoComplete = true };
             _ProjectDropdown.SelectedValueChanged += projectDropdown_SelectionChanged;
             _FileDropdown = new ComboBox { AutoComplete = true };
@@ -253,7 +253,6 @@ namespace Push2Portal.UI
                     if (lingeringCurve != null)
                     {
                         unlockUnhideSingleObject(lingeringCurve);
-                        var p = lingeringCurve.Geometry as Curve;
                         curveObj = lingeringCurve;
                     }
                     else
@@ -283,12 +282,9 @@ namespace Push2Portal.UI
 
         private void updateModelForwardButton_Click(object sender, EventArgs e)
         {
-            Vector3d normalized;
-            var res = RhinoFileUtilities.PromptForLine(out normalized);
+            var res = RhinoFileUtilities.PromptForLine(out var v);
             if (!res)
                 return;
-
-            var v = normalized;
 
             // Forward is kept horizontal: the Z part is dropped and the vector is normalized
             // again, so a line drawn up a slope still gives a unit vector in plan.
@@ -311,7 +307,6 @@ namespace Push2Portal.UI
                 if (lingeringCurve != null)
                 {
                     unlockUnhideSingleObject(lingeringCurve);
-                    var p = lingeringCurve.Geometry as Curve;
                     curveObj = lingeringCurve;
                 }
                 else
@@ -504,7 +499,7 @@ namespace Push2Portal.UI
 
             Push2Portal.Communication.Push2PortalCommunication.UpdateModelMetadataAsync(pf,
                     Push2PortalPlugin.AuthToken,
-                    new System.Action<string>(updateMetadataInViewHelper));
+                    updateMetadataInViewHelper);
         }
 
         private void updateMetadataInViewHelper(string apiResponse)
@@ -594,7 +589,7 @@ namespace Push2Portal.UI
 
             Application.Instance.Invoke(() =>
             {
-                displayServerEAP((Vector3d)coordinates, modelNorthOnServer, modelBasePointOnServerInMeters);
+                displayServerEAP(coordinates, modelNorthOnServer, modelBasePointOnServerInMeters);
                 displayServerModelForward(modelForwardOnServer);
                 displayLocalEAP();
             });
@@ -673,16 +668,16 @@ namespace Push2Portal.UI
                 //created or updated, pf carries its id and the saved views are sent to it
                 Push2PortalCommunication.UploadFileRhinoWrapperAsync(
                     _TempFilePath, pf, Push2PortalPlugin.AuthToken,
-                    new System.Action<string>(refreshProjectToFilesListHelper),
-                    new System.Action<string>(response =>
+                    refreshProjectToFilesListHelper,
+                    response =>
                     {
                         updateMetadataInViewHelper(response);
                         if (notesData != null && notesData.Length > 0)
                         {
                             Push2PortalCommunication.UpdateModelSavedViewsAsync(pf.projectId, pf.modelId, notesData, Push2PortalPlugin.AuthToken, null);
                         }
-                    }),
-                    new System.Action<string>(msg => refreshProjectToFilesListAsync()));
+                    },
+                    msg => refreshProjectToFilesListAsync());
             }
             catch (Exception ex)
             {
@@ -864,7 +859,7 @@ namespace Push2Portal.UI
         {
             try
             {
-                var exported = optimizeAndSaveVisibleObjects(_MergeMeshesOnExport, true);
+                optimizeAndSaveVisibleObjects(_MergeMeshesOnExport, true);
             }
             catch (Exception ex)
             {
@@ -1045,7 +1040,7 @@ namespace Push2Portal.UI
                 Spacing = new Size(5, 5),
                 Rows =
                 {
-                    new TableRow(loginLbl, new TableCell(_UserNameTextBox, true)),
+                    new TableRow(loginLbl, new TableCell(_UserNameLabel, true)),
                     new TableRow(new Label { Text = "Project:" }, _ProjectDropdown, _FileRefreshButton),
                     new TableRow(new Label { Text = "File:"}, _FileDropdown),
                 }
@@ -1463,7 +1458,7 @@ namespace Push2Portal.UI
             // coordinates, so its server coordinates stay blank.
             if (coordinates != default(Vector3f))
             {
-                displayServerCoordinates((Vector3d)coordinates);
+                displayServerCoordinates(coordinates);
             }
         }
 
@@ -1542,7 +1537,6 @@ namespace Push2Portal.UI
         /// Has the login page loaded successfully?
         void loginPageLoaded(Object sender, WebViewLoadedEventArgs e)
         {
-            Uri loginUri = e.Uri;
             // With no token the handler swaps itself for signInLoaded and waits for the next page
             // load, which is the redirect that carries the user and token.
             if (String.IsNullOrWhiteSpace(Push2PortalPlugin.AuthToken))
@@ -1591,7 +1585,7 @@ namespace Push2Portal.UI
                     // Five characters is the length of "user=", so the rest of the piece is the
                     // raw user name, kept with its original case for the label.
                     var u = p.Substring(5);
-                    _UserNameTextBox.Text = u;
+                    _UserNameLabel.Text = u;
                     if (!String.IsNullOrWhiteSpace(u))
                         _User = u.ToLower().Trim();
                 }
@@ -1786,7 +1780,7 @@ namespace Push2Portal.UI
             try
             {
                 var projId = _CurrentlySelectedProject.projectId;
-                Push2PortalCommunication.GetProjectDetail(projId, Push2PortalPlugin.AuthToken, Credentials.P2PApiToken, new System.Action<string>(refreshProjectToFilesListHelper));
+                Push2PortalCommunication.GetProjectDetail(projId, Push2PortalPlugin.AuthToken, Credentials.P2PApiToken, refreshProjectToFilesListHelper);
 
             }
             catch (Exception e)

@@ -30,7 +30,7 @@ namespace Push2Portal.Tests
             var (panel, _) = SubmitLogin("bob@example.com", "builder2");
             var projects = Field<ComboBox>(panel, "_ProjectDropdown");
             WaitFor(() => Items(projects).Length > 0, "the project list");
-            Assert.Equal("bob@example.com", OnUi(() => Field<Label>(panel, "_UserNameTextBox").Text));
+            Assert.Equal("bob@example.com", OnUi(() => Field<Label>(panel, "_UserNameLabel").Text));
             Assert.Equal(new[] { "Harbor Tower", "Mill Street Lofts" }, Items(projects));
         }
 

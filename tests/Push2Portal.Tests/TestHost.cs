@@ -135,7 +135,7 @@ namespace Push2Portal.Tests
             OnUi(() => Panels.OpenPanel(Push2PortalPanel.PanelId));
             var panel = Panels.GetPanel<Push2PortalPanel>(RhinoDoc.ActiveDoc);
             if (email != null)
-                WaitFor(() => Field<Label>(panel, "_UserNameTextBox").Text == email && Items(Field<ComboBox>(panel, "_ProjectDropdown")).Length > 0, "the signed-in main view");
+                WaitFor(() => Field<Label>(panel, "_UserNameLabel").Text == email && Items(Field<ComboBox>(panel, "_ProjectDropdown")).Length > 0, "the signed-in main view");
             return panel;
         }
 
