@@ -70,11 +70,11 @@ namespace Push2Portal.MetaData
 
                 cameraView.note = view.Name;
 
-                float[] positionX = { (float)pos.X * scaleFactorf, (float)pos.Y * scaleFactorf, (float)pos.Z * scaleFactorf };
+                float[] positionInMeters = { (float)pos.X * scaleFactorf, (float)pos.Y * scaleFactorf, (float)pos.Z * scaleFactorf };
 
-                float[] targetX = { (float)tar.X * scaleFactorf, (float)tar.Y * scaleFactorf, (float)tar.Z * scaleFactorf };
-                cameraView.position = positionX;
-                cameraView.camera = new camera { position = positionX, target = targetX, fov = lens };
+                float[] targetInMeters = { (float)tar.X * scaleFactorf, (float)tar.Y * scaleFactorf, (float)tar.Z * scaleFactorf };
+                cameraView.position = positionInMeters;
+                cameraView.camera = new camera { position = positionInMeters, target = targetInMeters, fov = lens };
                 cameraView.zUp = 2; // Set default value for zUp
 
                 cameraViews[index] = cameraView;
@@ -262,13 +262,13 @@ namespace Push2Portal.MetaData
                 if (eapFeature.Properties.TryGetValue(ModelForwardKeyInCloud, out var value))
                 {
                     // Check if the value is a JArray and has enough elements
-                    if (value is JArray modelNorthArray && modelNorthArray.Count >= 3)
+                    if (value is JArray modelForwardArray && modelForwardArray.Count >= 3)
                     {
                         // Reorder the point according to the axis mapping
                         modelForward = new Vector3d(
-                            (double)modelNorthArray[0],
-                            (double)modelNorthArray[northAxis],
-                            (double)modelNorthArray[upAxis]
+                            (double)modelForwardArray[0],
+                            (double)modelForwardArray[northAxis],
+                            (double)modelForwardArray[upAxis]
                         );
 
                         return true;
@@ -402,7 +402,7 @@ namespace Push2Portal.MetaData
 
             try
             {
-                var points = new FeatureCollection(new List<Feature>());
+                var collection = new FeatureCollection(new List<Feature>());
 
                 // Add masking polygons if provided
                 if (maskingPolygons != null && maskingPolygons.Count > 0)
@@ -434,7 +434,7 @@ namespace Push2Portal.MetaData
                             polygon,
                             new Dictionary<string, object> { ["name"] = MaskingPolygonKeyInCloud });
 
-                        points.Features.Add(maskingFeature);
+                        collection.Features.Add(maskingFeature);
                     }
 
 
@@ -445,12 +445,12 @@ namespace Push2Portal.MetaData
                 var plane = eap.GetEarthAnchorPlane(out modelNorth);
                 modelNorth.Unitize();
 
-                var _model_forward = new Vector3d(0, 1, 0); // Default model forward vector
+                var modelForward = new Vector3d(0, 1, 0); // Default model forward vector
                 // Forward comes from the document string written by SaveModelForwardToDocument;
                 // without it world Y is used.
-                if (TryGetModelForward(out var content))
+                if (TryGetModelForward(out var savedForward))
                 {
-                    _model_forward = content;
+                    modelForward = savedForward;
                 }
 
                 //get the model base point
@@ -463,12 +463,12 @@ namespace Push2Portal.MetaData
 
                 // Create the updated metadata object to send it to the cloud
                 var model_north = new float[] {(float)modelNorth.X, (float)modelNorth.Z, (float)modelNorth.Y};
-                var model_forward = new float[] {(float)_model_forward.X, (float)_model_forward.Z, (float)_model_forward.Y};
+                var model_forward = new float[] {(float)modelForward.X, (float)modelForward.Z, (float)modelForward.Y};
                 // The elevation travels in the EAP point's third coordinate, so the base point goes
                 // unchanged, in the same swapped layout as north and forward.
                 var model_basepoint = new float[] { (float)modelBasepoint.X, (float)modelBasepoint.Z, (float)modelBasepoint.Y };
                 // Always 1, which tells readers to use the layout written just above.
-                var z_up = 1; // Assuming a default value for zUp, adjust as necessary
+                var z_up = 1;
                 var position = new GeoJSON.Net.Geometry.Position(eap.EarthBasepointLatitude, eap.EarthBasepointLongitude, eap.EarthBasepointElevation);
                 var basepointPoint = new GeoJSON.Net.Geometry.Point(position);
                 var basepointFeature = new Feature(
@@ -482,11 +482,11 @@ namespace Push2Portal.MetaData
                         [ZUpKeyInCloud] = z_up
                     });
 
-                points.Features.Add(basepointFeature);
+                collection.Features.Add(basepointFeature);
 
                 // The whole collection is serialized to the command line on every call.
-                RhinoApp.WriteLine($"GeoJson Geometry: {JsonConvert.SerializeObject(points)}");
-                return points;
+                RhinoApp.WriteLine($"GeoJson Geometry: {JsonConvert.SerializeObject(collection)}");
+                return collection;
             }
             catch (Exception ex)
             {
@@ -640,7 +640,7 @@ namespace Push2Portal.MetaData
             var validObjRefs = new List<Rhino.DocObjects.ObjRef>(); // Store valid polygon ObjRefs
             var newGuids = new List<Guid>(); // Store IDs of new objects
 
-            // Step 1: Filter valid polylines
+            // Filter valid polylines
             foreach (var objRef in go.Objects())
             {
                 var curve = objRef.Curve();
@@ -671,7 +671,7 @@ namespace Push2Portal.MetaData
 
             if (placeCopyOnLayer)
             {
-                // Step 2: Get existing unique objects **only once** before the loop
+                // Get the objects already on the layer once, before the loop
                 var existingObjects =
                     LayerObjectIterator.GetObjectsOnLayer(RhinoDoc.ActiveDoc, polygonLayerId);
 
@@ -679,14 +679,14 @@ namespace Push2Portal.MetaData
                 foreach (var objRef in validObjRefs)
                 {
                     var rhinoObject = objRef.Object();
-                    // --- Step 2a: Skip if duplicate (exact or shape-only) ---
+                    // Skip if duplicate (exact or shape-only)
                     if (DuplicateChecker.IsDuplicate(rhinoObject, existingObjects, RhinoDoc.ActiveDoc.ModelAbsoluteTolerance))
                     {
                         RhinoApp.WriteLine("Skipping duplicate.");
                         continue;
                     }
 
-                    // --- Step 3: Duplicate the geometry and apply the new layer ---
+                    // Duplicate the geometry and apply the new layer
                     var rhinoObjGeom = rhinoObject.Geometry.Duplicate();
                     var atts = rhinoObject.Attributes.Duplicate();
                     atts.LayerIndex = polygonLayerId;
