@@ -260,10 +260,10 @@ namespace Push2Portal.Communication {
                             bytesSent += readSize;
                             // Example: with 150 KB sent of a 300 KB file, this gives 50. An empty
                             // file gives a length of 0, and the loop never runs.
-                            var precent = Math.Round(bytesSent / (double)contentLength * 100, 2);
-                            Console.WriteLine($"{precent}% read into memory...");
+                            var percent = Math.Round(bytesSent / (double)contentLength * 100, 2);
+                            Console.WriteLine($"{percent}% read into memory...");
                             if (actions != null && actions.Length > 1) {
-                                actions[1].Invoke(_MsgPrefix + $"{precent}% read into memory...");
+                                actions[1].Invoke(_MsgPrefix + $"{percent}% read into memory...");
                             }
                             requestStream.Write(bytebuffer, 0, readSize);
                         }
@@ -484,20 +484,20 @@ namespace Push2Portal.Communication {
                     var uploadLinkUri = Environment_Portal.GetUploadPreSignedURL(projFile.projectId, projFile.modelId);
                     // The request asks for a pre-signed URL. The file name gets the GLB extension,
                     // and the same extension is used as the folder name.
-                    var postJSON2 = PostRequest(uploadLinkUri, authToken, MetaData.Credentials.P2PApiToken, JsonConvert.SerializeObject(new {
+                    var uploadLinkJSON = PostRequest(uploadLinkUri, authToken, MetaData.Credentials.P2PApiToken, JsonConvert.SerializeObject(new {
                         fileName = fileMeta.name + "." + AWSUtil_SHoP.Settings.GlbFileExtension,
                         contentType = AWSUtil_SHoP.Settings.GlTFFileExtension,
                         folderName = AWSUtil_SHoP.Settings.GlbFileExtension
                     }));
 
-                    if (String.IsNullOrEmpty(postJSON2)) {
+                    if (String.IsNullOrEmpty(uploadLinkJSON)) {
                         RhinoApp.WriteLine("Failed to Obtain Upload URL thru Northwind API");
                         return;
                     }
 
                     UploadLink uploadInfo;
                     try {
-                        uploadInfo = JsonConvert.DeserializeObject<UploadLink>(postJSON2);
+                        uploadInfo = JsonConvert.DeserializeObject<UploadLink>(uploadLinkJSON);
                     }
                     catch (Exception ex) {
                         RhinoApp.WriteLine("Upload URL thru Northwind API is mal-formatted");
@@ -696,11 +696,11 @@ namespace Push2Portal.Communication {
                 foreach (NoteData viewData in viewsToDelete) {
                     // The delete URL is the notes base URL with the noteId appended.
                     string uri = NotesAPIInfo.NoteUpdateURL + viewData.noteId.ToString();
-                    string deleteJSON1 = DeleteRequest(uri, authToken, MetaData.Credentials.P2PApiToken);
-                    if (String.IsNullOrWhiteSpace(deleteJSON1))
+                    string deleteResponse = DeleteRequest(uri, authToken, MetaData.Credentials.P2PApiToken);
+                    if (String.IsNullOrWhiteSpace(deleteResponse))
                         deleteJSON.Add(null);
                     else
-                        deleteJSON.Add(deleteJSON1);
+                        deleteJSON.Add(deleteResponse);
                 }
             }
             return deleteJSON;
@@ -716,16 +716,16 @@ namespace Push2Portal.Communication {
             if (viewsToUpdate != null && viewsToUpdate.Count > 0) {
                 foreach (NoteData viewData in viewsToUpdate) {
                     string updateUri = NotesAPIInfo.NoteUpdateURL + viewData.noteId.ToString();
-                    string postJSON = PutRequest(updateUri, authToken, MetaData.Credentials.P2PApiToken, JsonConvert.SerializeObject(viewData,
+                    string putJSON = PutRequest(updateUri, authToken, MetaData.Credentials.P2PApiToken, JsonConvert.SerializeObject(viewData,
                                 new JsonSerializerSettings {
                                     NullValueHandling = NullValueHandling.Ignore,
                                     DefaultValueHandling = DefaultValueHandling.Ignore
                                 }));
 
-                    if (String.IsNullOrWhiteSpace(postJSON))
+                    if (String.IsNullOrWhiteSpace(putJSON))
                         response.Add(null);
                     else
-                        response.Add(JsonConvert.DeserializeObject<NoteData>(postJSON));
+                        response.Add(JsonConvert.DeserializeObject<NoteData>(putJSON));
                 }
             }
 
@@ -733,16 +733,16 @@ namespace Push2Portal.Communication {
                 foreach (NoteData viewData in viewsToAdd) {
                     // New views go to the base notes URL without an id, still as PUT. Only the
                     // update path appends noteId.
-                    string postJSON = PutRequest(uri, authToken, MetaData.Credentials.P2PApiToken, JsonConvert.SerializeObject(viewData,
+                    string putJSON = PutRequest(uri, authToken, MetaData.Credentials.P2PApiToken, JsonConvert.SerializeObject(viewData,
                                 new JsonSerializerSettings {
                                     NullValueHandling = NullValueHandling.Ignore,
                                     DefaultValueHandling = DefaultValueHandling.Ignore
                                 }));
 
-                    if (String.IsNullOrWhiteSpace(postJSON))
+                    if (String.IsNullOrWhiteSpace(putJSON))
                         response.Add(null);
                     else
-                        response.Add(JsonConvert.DeserializeObject<NoteData>(postJSON));
+                        response.Add(JsonConvert.DeserializeObject<NoteData>(putJSON));
                 }
             }
 
