@@ -84,13 +84,13 @@ namespace Push2Portal.MetaData
             var gb = b.Geometry;
 
             // 1) Bounding‐box corners
-            var Abbox = ga.GetBoundingBox(true);
-            var Bbbox = gb.GetBoundingBox(true);
+            var bboxA = ga.GetBoundingBox(true);
+            var bboxB = gb.GetBoundingBox(true);
             // Both Min and Max corners must lie within tolerance, e.g. tolerance 0.01 rejects
             // boxes whose Min corners sit 0.02 apart.
-            if (Abbox.Min.DistanceTo(Bbbox.Min) > tolerance)
+            if (bboxA.Min.DistanceTo(bboxB.Min) > tolerance)
                 return false;
-            if (Abbox.Max.DistanceTo(Bbbox.Max) > tolerance)
+            if (bboxA.Max.DistanceTo(bboxB.Max) > tolerance)
                 return false;
 
             // 2) Geometry‐specific comparisons
@@ -161,9 +161,7 @@ namespace Push2Portal.MetaData
             int N = nurbsA.Points.Count;
             for (int i = 0; i < N; i++)
             {
-                var cpA = nurbsA.Points[i];
-                var cpAloc = cpA.Location;
-                if (cpAloc.DistanceTo(nurbsB.Points[i].Location) > tol)
+                if (nurbsA.Points[i].Location.DistanceTo(nurbsB.Points[i].Location) > tol)
                     return false;
             }
             return true;

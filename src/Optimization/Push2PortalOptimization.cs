@@ -122,7 +122,7 @@ namespace Push2Portal.Optimization {
       var guids = new Guid[matByName.Count];
 
       foreach (var key in keys) {
-        var layerIndex = new int();
+        int layerIndex;
         // The counter numbers the layers, so with three materials the layers are p2pExportLayer_0
         // through p2pExportLayer_2.
         guids[counter] = JoinMeshesAndCreateLayerWithMaterial(
@@ -340,7 +340,7 @@ namespace Push2Portal.Optimization {
     /// </summary>
     public static void RemoveLayersByIndices(List<int> indices) {
       foreach (var i in indices) {
-        var res = RhinoDoc.ActiveDoc.Layers.Delete(i, true);
+        RhinoDoc.ActiveDoc.Layers.Delete(i, true);
       }
     }
 
