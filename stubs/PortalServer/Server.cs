@@ -156,6 +156,8 @@ namespace PortalServer
                 if (reply.Location != null)
                     response.RedirectLocation = reply.Location;
                 response.ContentLength64 = reply.Body.Length;
+                // Connection: close, so no client reuses a connection whose close a child process holding a copy of the socket keeps from arriving.
+                response.KeepAlive = false;
                 response.OutputStream.Write(reply.Body, 0, reply.Body.Length);
                 response.Close();
             }
